@@ -139,6 +139,7 @@ internal class TcpSocketClientThread
 					continue;
 				}
 
+				sClientIP = (connectedServer == ConnectedServer.Primary) ? socketClient.PrimaryServerAddress + ":" + socketClient.PrimaryServerPort : socketClient.SecondaryServerAddress + ":" + socketClient.SecondaryServerPort;
 				TimeoutTimer = 0;
 				KeepAliveTimer = 0;
 				networkStream = tcpClient.GetStream();
