@@ -51,7 +51,7 @@ namespace nsLormerelNET.Tests
         }
 
         // Answers the hello with an accepting welcome and waits for the negotiated connection.
-        void AcceptAndWelcome()
+        void WelcomeAndWaitForNegotiation()
         {
             Welcome("12290", "1");
             AssertFrame(TCPConstants.LORMEREL_PACKET_SERVER_WELCOME_RESP, "1");
@@ -62,7 +62,7 @@ namespace nsLormerelNET.Tests
         {
             Run(peer.Address);
             AcceptHello();
-            AcceptAndWelcome();
+            WelcomeAndWaitForNegotiation();
         }
 
         void AssertFrame(int iType, params string[] fields)
@@ -139,7 +139,7 @@ namespace nsLormerelNET.Tests
             // a keep-alive before the welcome is passed over
             AcceptHello();
             peer.Write(TcpSocketClient.ALARMSOURCE_PACKET_TYPE_KEEPALIVE);
-            AcceptAndWelcome();
+            WelcomeAndWaitForNegotiation();
 
             peer.Stream.Dispose();
             WaitMessage("Connection to Lormerel Server was closed");
