@@ -131,7 +131,7 @@ namespace nsLormerelNET
             uint seconds;
             try
             {
-                seconds = (uint)dblTimeStamp;
+                seconds = checked((uint)dblTimeStamp);
             }
             catch
             {

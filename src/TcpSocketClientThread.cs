@@ -120,7 +120,9 @@ internal class TcpSocketClientThread
 				{
 					try
 					{
-						// connect to secondary alarm source
+						// connect to secondary alarm source on a new socket; one whose connect failed may not be reused
+						tcpClient.Close();
+						tcpClient = new TcpClient();
 						socketClient.PushMessage("ERRLOG\tACASDLL LocalClientThread could not connect to Primary Lormerel Server, trying Secondary Lormerel Server (" + socketClient.SecondaryServerAddress.ToString() + ":" + socketClient.SecondaryServerPort.ToString() + ")");
 						tcpClient.Connect(socketClient.SecondaryServerAddress, socketClient.SecondaryServerPort);  
 						socketClient.PushMessage("ERRLOG\tACASDLL has connected to Secondary Lormerel Server (" + socketClient.SecondaryServerAddress.ToString() + ":" + socketClient.SecondaryServerPort.ToString() + ")");
