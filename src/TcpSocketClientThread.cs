@@ -14,7 +14,7 @@ internal class TcpSocketClientThread
 	public TcpClient tcpClient;
 	public NetworkStream networkStream;
 
-	byte []inBuffer = new byte[20480];
+	byte []inBuffer = new byte[TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH];
 	int inBufferLength;
 
 	public int LormerelServerProtocolAgreedVersion = TCPConstants.LORMEREL_PROTOCOL_AGREED_VERSION;
@@ -156,7 +156,7 @@ internal class TcpSocketClientThread
 					{
 					}
 					// send our Hello.
-					byte []pOutBuffer = new byte[20480];
+					byte []pOutBuffer = new byte[TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH];
 					int n = 0;
 					// Hello body: requested version, minimum acceptable version, then the alarm
 					// source name.
@@ -228,7 +228,7 @@ internal class TcpSocketClientThread
 								n = 0;
 								switch (iPacketType)
 								{
-									case 24576:
+									case TcpSocketClient.ALARMSOURCE_PACKET_TYPE_KEEPALIVE:
 										break;
 									case TCPConstants.WELCOME_PACKET_RESP_ACCEPTED:
 									{
@@ -331,7 +331,7 @@ internal class TcpSocketClientThread
 	public void ProcessPacketFromAlarmProvider(int iPacketType, ref byte[] inBuffer, int iPacketLength)
 	{
 		int pos=0;
-		byte []pOutBuffer = new byte[20480];		// output buffer.
+		byte []pOutBuffer = new byte[TcpSocketClient.MAX_ALARMSOURCE_PACKET_LENGTH];		// output buffer.
 
 
 		switch (iPacketType)
