@@ -234,7 +234,7 @@ namespace nsLormerelNET
         {
             System.Text.Encoding enc = System.Text.Encoding.GetEncoding("ISO-8859-1");
 
-            byte[] pucValue = enc.GetBytes(iValue.ToString()); ;
+            byte[] pucValue = enc.GetBytes(iValue.ToString());
 
             pucValue.CopyTo(SendBuffer, iPacketLength);
             iPacketLength += pucValue.GetLength(0);
@@ -247,7 +247,7 @@ namespace nsLormerelNET
         {
             System.Text.Encoding enc = System.Text.Encoding.GetEncoding("ISO-8859-1");
 
-            byte[] pucValue = enc.GetBytes(uiValue.ToString()); ;
+            byte[] pucValue = enc.GetBytes(uiValue.ToString());
 
             pucValue.CopyTo(SendBuffer, iPacketLength);
             iPacketLength += pucValue.GetLength(0);

@@ -58,8 +58,8 @@ internal class TcpSocketClientThread
 				{
 					// send data
 					byte[] pOutBuffer = new byte[8];
-					System.BitConverter.GetBytes( (int)iPacketLength).CopyTo(pOutBuffer, 0);
-					System.BitConverter.GetBytes( (int)iPacketType).CopyTo(pOutBuffer, 4);
+					System.BitConverter.GetBytes(iPacketLength).CopyTo(pOutBuffer, 0);
+					System.BitConverter.GetBytes(iPacketType).CopyTo(pOutBuffer, 4);
 					networkStream.Write(pOutBuffer, 0, pOutBuffer.GetLength(0));
 					// A null or empty body still sends the 8-byte header, with the length field
 					// set to iPacketLength.
@@ -160,8 +160,8 @@ internal class TcpSocketClientThread
 					int n = 0;
 					// Hello body: requested version, minimum acceptable version, then the alarm
 					// source name.
-					TCPHelper.Int32toStringPacket(ref pOutBuffer, ref n, (int)TCPConstants.LORMEREL_PROTOCOL_REQUESTED_VERSION);		// our preferred protocol version
-					TCPHelper.Int32toStringPacket(ref pOutBuffer, ref n, (int)TCPConstants.LORMEREL_PROTOCOL_AGREED_VERSION);			// minimum acceptable protocol version
+					TCPHelper.Int32toStringPacket(ref pOutBuffer, ref n, TCPConstants.LORMEREL_PROTOCOL_REQUESTED_VERSION);		// our preferred protocol version
+					TCPHelper.Int32toStringPacket(ref pOutBuffer, ref n, TCPConstants.LORMEREL_PROTOCOL_AGREED_VERSION);			// minimum acceptable protocol version
 					TCPHelper.StringtoStringPacket(ref pOutBuffer, ref n, socketClient.AlarmSourceName);
 					SendPacketToAlarmProvider(TCPConstants.LORMEREL_PACKET_NEW_CLIENT,
 						pOutBuffer, n, true);
@@ -262,7 +262,7 @@ internal class TcpSocketClientThread
 											{
 												// common protocol version established; send our Welcome response
 												n=0;
-												TCPHelper.Int32toStringPacket(ref pOutBuffer, ref n, (int) TCPConstants.SERVER_WELCOME_PACKET_RESP_VERSION);
+												TCPHelper.Int32toStringPacket(ref pOutBuffer, ref n, TCPConstants.SERVER_WELCOME_PACKET_RESP_VERSION);
 												SendPacketToAlarmProvider(TCPConstants.LORMEREL_PACKET_SERVER_WELCOME_RESP,
 													pOutBuffer, n, true);
 												socketClient.PushMessage(string.Format("ERRLOG\tACASDLL We agreed protocol version 0x{0:x} (we support 0x{1:x}..0x{2:x})", LormerelServerProtocolAgreedVersion, TCPConstants.LORMEREL_PROTOCOL_REQUESTED_VERSION, TCPConstants.LORMEREL_PROTOCOL_AGREED_VERSION));
@@ -297,7 +297,7 @@ internal class TcpSocketClientThread
 						}
 						// A completely full buffer would make the next Read ask for zero bytes,
 						// which also returns 0, so the connection is closed here instead.
-						if (inBufferLength == (int)inBuffer.Length)
+						if (inBufferLength == inBuffer.Length)
 						{
 							socketClient.PushMessage("ERRLOG\tACASDLL Too many characters in one packet!");
 							TCPHelper.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);
@@ -366,7 +366,6 @@ internal class TcpSocketClientThread
 				TCPHelper.PacketStringToString(ref inBuffer, ref pos, iPacketLength, out sString, "");		// Alarm name
 				TCPHelper.PacketStringToString(ref inBuffer, ref pos, iPacketLength, out sString2, "");		// AlarmSource name (redundant)
 				TCPHelper.PacketStringToString(ref inBuffer, ref pos, iPacketLength, out sString3, "");		// Operator name
-				n1 = 0;
 				switch (iPacketType)
 				{
 					case TCPConstants.PACKET_ALARM_ENABLE_ALARM:
