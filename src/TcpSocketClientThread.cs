@@ -338,10 +338,10 @@ internal class TcpSocketClientThread
 		{
 			case TCPConstants.PACKET_ALARMSOURCE_STATUS_CHANGED:
 			{
-				int iInt32;
-				TCPHelper.PacketStringToInt32(ref inBuffer, ref pos, iPacketLength, out iInt32, 0);		// Status
-				socketClient.PushMessage("ALARMSOURCE\t" + iInt32.ToString());
-				socketClient.PushMessage("ERRLOG\tACASDLL AlarmSourceStatus changed: " + iInt32.ToString());
+				int iStatus;
+				TCPHelper.PacketStringToInt32(ref inBuffer, ref pos, iPacketLength, out iStatus, 0);		// Status
+				socketClient.PushMessage("ALARMSOURCE\t" + iStatus.ToString());
+				socketClient.PushMessage("ERRLOG\tACASDLL AlarmSourceStatus changed: " + iStatus.ToString());
 				break;
 			}
 			
@@ -353,29 +353,29 @@ internal class TcpSocketClientThread
 			case TCPConstants.PACKET_ALARM_SEND_ACK_OR_UNACK_ALARM:
 			{
 				int n1 = 0;
-				uint iUInt32;
-				int iInt32;
-				string sString;
-				string sString2;
-				string sString3;
+				uint uiActionId;
+				int iAlarmSourceId;
+				string sAlarmName;
+				string sAlarmSourceName;
+				string sOperatorName;
 
 				// All six alarm packet types share this field layout, so the fields are read
 				// before choosing the action.
-				TCPHelper.PacketStringToUInt32(ref inBuffer, ref pos, iPacketLength, out iUInt32, 0);		// Action Id
-				TCPHelper.PacketStringToInt32(ref inBuffer, ref pos, iPacketLength, out iInt32, 0);			// AlarmSource Id (redundant)
-				TCPHelper.PacketStringToString(ref inBuffer, ref pos, iPacketLength, out sString, "");		// Alarm name
-				TCPHelper.PacketStringToString(ref inBuffer, ref pos, iPacketLength, out sString2, "");		// AlarmSource name (redundant)
-				TCPHelper.PacketStringToString(ref inBuffer, ref pos, iPacketLength, out sString3, "");		// Operator name
+				TCPHelper.PacketStringToUInt32(ref inBuffer, ref pos, iPacketLength, out uiActionId, 0);		// Action Id
+				TCPHelper.PacketStringToInt32(ref inBuffer, ref pos, iPacketLength, out iAlarmSourceId, 0);			// AlarmSource Id (redundant)
+				TCPHelper.PacketStringToString(ref inBuffer, ref pos, iPacketLength, out sAlarmName, "");		// Alarm name
+				TCPHelper.PacketStringToString(ref inBuffer, ref pos, iPacketLength, out sAlarmSourceName, "");		// AlarmSource name (redundant)
+				TCPHelper.PacketStringToString(ref inBuffer, ref pos, iPacketLength, out sOperatorName, "");		// Operator name
 				switch (iPacketType)
 				{
 					case TCPConstants.PACKET_ALARM_ENABLE_ALARM:
-						socketClient.PushMessage(String.Format("ENABLE\t{0}\t{1}", sString, sString2));
+						socketClient.PushMessage(String.Format("ENABLE\t{0}\t{1}", sAlarmName, sAlarmSourceName));
 						break;
 					case TCPConstants.PACKET_ALARM_DISABLE_ALARM:
-						socketClient.PushMessage(String.Format("DISABLE\t{0}\t{1}", sString, sString2));
+						socketClient.PushMessage(String.Format("DISABLE\t{0}\t{1}", sAlarmName, sAlarmSourceName));
 						break;
 					case TCPConstants.PACKET_ALARM_ACK_ALARM:
-						socketClient.PushMessage(String.Format("ACK\t{0}\t{1}", sString, sString2));
+						socketClient.PushMessage(String.Format("ACK\t{0}\t{1}", sAlarmName, sAlarmSourceName));
 						break;
 
 					// These replies are only sent once the connection is negotiated; otherwise
@@ -383,23 +383,23 @@ internal class TcpSocketClientThread
 					case TCPConstants.PACKET_ALARM_SEND_ACK_ALARM:						// <-- DEPRECATED
 					{
 						TCPHelper.Int32toStringPacket(ref pOutBuffer, ref n1, 1);												// 1 means Ack
-						TCPHelper.UInt32toStringPacket(ref pOutBuffer, ref n1, iUInt32);										// Action Id
-						TCPHelper.StringtoStringPacket(ref pOutBuffer, ref n1, sString);										// Alarm name
+						TCPHelper.UInt32toStringPacket(ref pOutBuffer, ref n1, uiActionId);										// Action Id
+						TCPHelper.StringtoStringPacket(ref pOutBuffer, ref n1, sAlarmName);										// Alarm name
 						SendPacketToAlarmProvider(TCPConstants.PACKET_SEARCH_ALARM_ACK_UNACK, pOutBuffer, n1, false);
 						break;
 					}
 					case TCPConstants.PACKET_ALARM_SEND_UNACK_ALARM:						// <-- DEPRECATED
 					{
 						TCPHelper.Int32toStringPacket(ref pOutBuffer, ref n1, 0);												// 0 means unAck
-						TCPHelper.UInt32toStringPacket(ref pOutBuffer, ref n1, iUInt32);										// Action Id
-						TCPHelper.StringtoStringPacket(ref pOutBuffer, ref n1, sString);										// Alarm name
+						TCPHelper.UInt32toStringPacket(ref pOutBuffer, ref n1, uiActionId);										// Action Id
+						TCPHelper.StringtoStringPacket(ref pOutBuffer, ref n1, sAlarmName);										// Alarm name
 						SendPacketToAlarmProvider(TCPConstants.PACKET_SEARCH_ALARM_ACK_UNACK, pOutBuffer, n1, false);
 						break;
 					}
 					case TCPConstants.PACKET_ALARM_SEND_ACK_OR_UNACK_ALARM:
 					{
-						TCPHelper.UInt32toStringPacket(ref pOutBuffer, ref n1, iUInt32);										// Action Id
-						TCPHelper.StringtoStringPacket(ref pOutBuffer, ref n1, sString);										// Alarm name
+						TCPHelper.UInt32toStringPacket(ref pOutBuffer, ref n1, uiActionId);										// Action Id
+						TCPHelper.StringtoStringPacket(ref pOutBuffer, ref n1, sAlarmName);										// Alarm name
 						SendPacketToAlarmProvider(29232, pOutBuffer, n1, false);
 						break;
 					}
